@@ -135,3 +135,44 @@ public partial class App : Application
         }
     }
 }
+
+// One window process per executable; a background notification process gives way to it.
+internal sealed class DesktopInstance : IDisposable
+{
+    private readonly Mutex _mutex;
+
+    internal EventWaitHandle StopBackground { get; }
+
+    private DesktopInstance(Mutex mutex, EventWaitHandle stopBackground)
+    {
+        _mutex = mutex;
+        StopBackground = stopBackground;
+    }
+
+    private static string Name(string executable, string kind) => $"Local\\SYRIBEX-{kind}-" + Convert.ToHexString(
+        System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(executable.ToUpperInvariant())))[..32];
+
+    internal static EventWaitHandle CreateRestoreEvent(string executable)
+        => new(false, EventResetMode.AutoReset, Name(executable, "restore"));
+
+    internal static DesktopInstance? Acquire(string executable, bool create, TimeSpan? timeout = null)
+    {
+        var stop = new EventWaitHandle(false, EventResetMode.ManualReset, Name(executable, "background-stop"));
+        if (create) stop.Set();
+        var mutex = new Mutex(false, Name(executable, "instance"));
+        bool owned;
+        try { owned = mutex.WaitOne(timeout ?? TimeSpan.FromSeconds(10)); }
+        catch (AbandonedMutexException) { owned = true; }
+        if (owned) return new(mutex, stop);
+        mutex.Dispose();
+        stop.Dispose();
+        return null;
+    }
+
+    public void Dispose()
+    {
+        _mutex.ReleaseMutex();
+        _mutex.Dispose();
+        StopBackground.Dispose();
+    }
+}

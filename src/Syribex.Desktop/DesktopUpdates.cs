@@ -3,7 +3,7 @@ namespace Syribex.Desktop;
 internal sealed class DesktopUpdates(HttpClient http)
 {
     private readonly HttpClient _http = http;
-    internal static readonly Uri Origin = new("https://updates.example/syribex/");
+    internal static readonly Uri Origin = new(Environment.GetEnvironmentVariable("SYRIBEX_UPDATES") is { Length: > 0 } origin ? origin : "https://updates.example/syribex/");
     private static readonly HttpClient OfficialHttp = new(new HttpClientHandler
     {
         AllowAutoRedirect = false,
@@ -143,4 +143,9 @@ internal sealed class DesktopUpdates(HttpClient http)
                 await System.Security.Cryptography.SHA256.HashDataAsync(input, cancellation),
                 release.Sha256);
     }
+}
+
+internal sealed record DesktopRelease(Version Version, string File, long Size, byte[] Sha256)
+{
+    internal Uri DownloadUri => new(DesktopUpdates.Origin, File);
 }

@@ -15,7 +15,7 @@ using System.Windows.Threading;
 using Microsoft.VisualBasic;
 using NAudio.Wave;
 using System.Threading;
-using FormsIcon = System.Windows.Forms.Icon;
+using FormsIcon = System.Drawing.Icon;
 using FormsNotifyIcon = System.Windows.Forms.NotifyIcon;
 using FormsToolTipIcon = System.Windows.Forms.ToolTipIcon;
 
@@ -333,6 +333,7 @@ public partial class MainWindow : Window
         var label = SidebarToggle.IsChecked == true
             ? "Свернуть боковую панель" : "Развернуть боковую панель";
         SidebarToggle.ToolTip = label;
+        ChatsColumn.Width = new GridLength(SidebarToggle.IsChecked == true ? 300 : 56);
         System.Windows.Automation.AutomationProperties.SetName(SidebarToggle, label);
     }
 
@@ -1055,8 +1056,8 @@ public partial class MainWindow : Window
                 var timing = Stopwatch.StartNew();
                 TraceOutgoing(pending.Id, "start", 0);
                 if (pending.Voice is not null)
-                    sent = await _client.SendVoiceAsync(pending.Peer, pending.Voice.Path,
-                        pending.Voice.DurationMs, pending.Id, null, pending.Reply?.Id);
+                    sent = await _client.SendVoiceAsync(pending.Peer, pending.AudioPath!,
+                        pending.Voice.DurationMs, pending.Id, null, pending.ReplyId);
                 else if (pending.PhotoPath is not null || pending.PhotoPaths is not null)
                 {
                     ShowOutgoing(pending, "Отправляется");
@@ -1065,18 +1066,18 @@ public partial class MainWindow : Window
                         pending.Text,
                         pending.Id,
                         new Progress<int>(value => ShowOutgoing(pending, $"Отправляется · {value}%")),
-                        CancellationToken.None, pending.Reply?.Id);
+                        CancellationToken.None, pending.ReplyId);
                 }
-                else sent = await _client.SendAsync(pending.Peer, pending.Text, pending.Reply?.Id,
+                else sent = await _client.SendAsync(pending.Peer, pending.Text, pending.ReplyId,
                     pending.Id);
                 // The HTTP response is authoritative delivery.
                 TraceOutgoing(pending.Id, "http_response", timing.ElapsedMilliseconds);
                 if (PhotoCacheScope is { } account)
                 {
                     _store.Save(account, pending.Peer.Id, [sent]);
-                    _store.RemoveOutgoing(account, pending.Peer.Id, pending.Id);
+                    _store.RemoveOutgoing(account, pending.Id);
                 }
-                var file = pending.PhotoPath ?? pending.Voice?.Path;
+                var file = pending.PhotoPath ?? pending.AudioPath;
                 if (file is not null) TryDeleteRecording(file);
                 else if (pending.PhotoPaths is not null)
                     foreach (var f in pending.PhotoPaths) TryDeleteRecording(f);
@@ -1089,7 +1090,7 @@ public partial class MainWindow : Window
                     || (ex is HttpRequestException http && http.StatusCode is { } failedStatus
                         && (int)failedStatus is >= 400 and < 500);
                 if (failed) _store.MarkOutgoingFailed(account, pending.Peer.Id, pending.Id);
-                if (ex is not OperationCanceledException) _failedOutgoing.Add(pending.Id);
+                if (failed) _failedOutgoing.Add(pending.Id);
                 await LoadConversationsAsync();
                 if (_activeChat?.Id == pending.Peer.Id)
                     ShowOutgoing(pending, ex is OperationCanceledException

@@ -54,6 +54,8 @@ internal sealed class LocalChatStore
             "CREATE TABLE IF NOT EXISTS history_cursor(peer TEXT PRIMARY KEY,message_cursor INTEGER NOT NULL," +
             "event_cursor INTEGER NOT NULL,cleared_through INTEGER NOT NULL)";
         add.ExecuteNonQuery();
+        add.CommandText = "SELECT COUNT(*) FROM pragma_table_info('outbox') WHERE name='failed'";
+        if ((long)add.ExecuteScalar()! == 0) { add.CommandText = "ALTER TABLE outbox ADD COLUMN failed INTEGER NOT NULL DEFAULT 0"; add.ExecuteNonQuery(); }
     }
 
     internal void Enqueue(string scope, DesktopOutgoing item)
@@ -88,6 +90,18 @@ internal sealed class LocalChatStore
         using var command = connection.CreateCommand();
         command.CommandText = "DELETE FROM outbox WHERE scope=$scope AND id=$id";
         command.Parameters.AddWithValue("$scope", scope);
+        command.Parameters.AddWithValue("$id", id.ToString());
+        command.ExecuteNonQuery();
+    }
+
+    // The server refused the item: it stays in the outbox, marked, until the user retries it.
+    internal void MarkOutgoingFailed(string scope, string peerId, Guid id)
+    {
+        using var connection = Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "UPDATE outbox SET failed=1 WHERE scope=$scope AND peer=$peer AND id=$id";
+        command.Parameters.AddWithValue("$scope", scope);
+        command.Parameters.AddWithValue("$peer", peerId);
         command.Parameters.AddWithValue("$id", id.ToString());
         command.ExecuteNonQuery();
     }
