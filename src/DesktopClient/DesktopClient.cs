@@ -12,7 +12,7 @@ internal sealed class DesktopClient
 {
     internal sealed record GroupInfo(string Id, string Title, int Members, string MyRole);
     internal sealed record GroupMessageInfo(string Id, bool Mine, string SenderName, string Text, string ReactionSummary);
-    internal sealed record MessageHit(string PeerId, string PeerName, long MessageId, string Text);
+    internal sealed record MessageHit(string PeerId, string PeerName, string Text);
 
     private readonly HttpClient _http;
     private string? _token;
@@ -106,7 +106,7 @@ internal sealed class DesktopClient
     {
         using var json = await ExchangeAsync(HttpMethod.Get, "messages/search?q=" + Uri.EscapeDataString(query));
         return json.RootElement.GetProperty("hits").EnumerateArray().Select(hit => new MessageHit(
-            Text(hit, "peer_id"), Text(hit, "peer_name"), hit.GetProperty("message_id").GetInt64(), Text(hit, "text"))).ToList();
+            Text(hit, "peer_id"), Text(hit, "peer_name"), Text(hit, "text"))).ToList();
     }
 
     internal async Task<ChatHistory> MessagesAsync(string peer, long messageCursor, long eventCursor)
