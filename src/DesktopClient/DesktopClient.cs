@@ -208,20 +208,11 @@ internal sealed class DesktopClient
         var partial = path + ".part";
         try
         {
+            long received;
             await using (var input = await response.Content.ReadAsStreamAsync(token))
             await using (var output = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 65536, true))
-            {
-                var buffer = new byte[65536];
-                long received = 0;
-                int read;
-                while ((read = await input.ReadAsync(buffer, token)) > 0)
-                {
-                    await output.WriteAsync(buffer.AsMemory(0, read), token);
-                    received += read;
-                    if (total > 0) progress?.Report((int)(received * 100 / total.Value));
-                }
-                if (total is { } length && received != length) throw new HttpRequestException("Загрузка прервалась.");
-            }
+                received = await CopyAsync(input, output, total ?? 0, progress, token);
+            if (total is { } length && received != length) throw new HttpRequestException("Загрузка прервалась.");
             File.Move(partial, path, true);
         }
         finally { File.Delete(partial); }
@@ -367,6 +358,21 @@ internal sealed class DesktopClient
         message.GetProperty("id").ToString(), message.GetProperty("mine").GetBoolean(),
         Text(message, "sender_name"), Text(message, "text"), Text(message, "reaction_summary"));
 
+    // Copies a transfer, reporting the percent of its known total.
+    private static async Task<long> CopyAsync(Stream input, Stream output, long total, IProgress<int>? progress, CancellationToken token)
+    {
+        var buffer = new byte[65536];
+        long copied = 0;
+        int read;
+        while ((read = await input.ReadAsync(buffer, token)) > 0)
+        {
+            await output.WriteAsync(buffer.AsMemory(0, read), token);
+            copied += read;
+            if (total > 0) progress?.Report((int)(copied * 100 / total));
+        }
+        return copied;
+    }
+
     private static string Text(JsonElement item, string name) => item.GetProperty(name).GetString() ?? "";
 
     private static string MimeOf(string path) => Path.GetExtension(path).ToLowerInvariant() switch
@@ -430,17 +436,8 @@ internal sealed class DesktopClient
 
         protected override async Task SerializeToStreamAsync(Stream stream, TransportContext? context, CancellationToken token)
         {
-            var total = _inner.Headers.ContentLength ?? 0;
             await using var input = await _inner.ReadAsStreamAsync(token);
-            var buffer = new byte[65536];
-            long sent = 0;
-            int read;
-            while ((read = await input.ReadAsync(buffer, token)) > 0)
-            {
-                await stream.WriteAsync(buffer.AsMemory(0, read), token);
-                sent += read;
-                if (total > 0) _progress?.Report((int)(sent * 100 / total));
-            }
+            await CopyAsync(input, stream, _inner.Headers.ContentLength ?? 0, _progress, token);
         }
 
         protected override bool TryComputeLength(out long length)
