@@ -26,17 +26,19 @@ internal static class DesktopNotificationActions
                 await client.MarkReadAsync(peer.ToString(), long.Parse(arguments.Get("message")));
                 break;
             case "mute":
-                var muted = File.Exists(MutedPath(owner)) ? File.ReadAllLines(MutedPath(owner)).ToHashSet() : [];
+                var path = MutedPath(owner);
+                var muted = File.Exists(path) ? File.ReadAllLines(path).ToHashSet() : [];
                 if (!muted.Remove(peer.ToString())) muted.Add(peer.ToString());
-                Directory.CreateDirectory(Path.GetDirectoryName(MutedPath(owner))!);
-                File.WriteAllLines(MutedPath(owner), muted);
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                File.WriteAllLines(path, muted);
                 break;
         }
     }
 
     internal static bool Muted(Guid owner, Guid peer)
     {
-        try { return File.Exists(MutedPath(owner)) && File.ReadAllLines(MutedPath(owner)).Contains(peer.ToString()); }
+        var path = MutedPath(owner);
+        try { return File.Exists(path) && File.ReadAllLines(path).Contains(peer.ToString()); }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException) { return false; }
     }
 
