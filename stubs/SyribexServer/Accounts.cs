@@ -63,7 +63,11 @@ static partial class Accounts
             lock (s.Gate)
             {
                 if (!google.IsValid(code)) throw new ApiError(400, "Вход через Google не подтверждён, попробуй ещё раз");
-                var user = CreateUser(s, null, body.Str("username"), body.Str("display_name"));
+                var username = body.Str("username")?.Trim();
+                var user = s.Users.Values.FirstOrDefault(u => google.Accounts.Contains(u.Id)
+                               && u.Username.Equals(username, StringComparison.OrdinalIgnoreCase))
+                           ?? CreateUser(s, null, username, body.Str("display_name"));
+                google.Accounts.Add(user.Id);
                 google.Consume(code);
                 return s.NewSession(user);
             }

@@ -70,7 +70,7 @@ static class Calls
                         break;
                     case "cancel":
                         Require(!callee);
-                        if (call.State == "ringing") s.SetCallState(call, "cancelled");
+                        if (call.State is "ringing" or "accepted") s.SetCallState(call, call.State == "ringing" ? "cancelled" : "ended");
                         break;
                     case "end":
                         if (call.State is "ringing" or "accepted") s.SetCallState(call, "ended");

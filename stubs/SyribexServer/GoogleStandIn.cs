@@ -1,11 +1,14 @@
 // Stand-in for Google's consent page (outside code that can't be had here), part of the in-memory Syribex server stand-in:
-// auth/google/start redirects at once to redirect_uri?code=…&state=…; each code stands for a new Google identity,
-// is good once and for 5 minutes.
+// auth/google/start redirects at once to redirect_uri?code=…&state=…; each code is good once and for 5 minutes.
+// A code stands for a new Google identity, or for the identity of an account that Google sign-in created, when
+// auth/google/complete is given that account's username.
 namespace SyribexServer;
 
 sealed class GoogleStandIn
 {
     readonly Dictionary<string, DateTimeOffset> _codes = [];
+    // The ids of the accounts that Google sign-in created, under State.Gate.
+    public readonly HashSet<string> Accounts = [];
 
     public string Consent(string? redirectUri, string? state)
     {

@@ -81,7 +81,7 @@ static class Groups
                 if (text.Length is < 1 or > 4000) throw new ApiError(400, "Сообщение: от 1 до 4000 символов");
                 var message = new GroupMessage(Wire.NewId(), me.Id, text, clientId);
                 group.Messages.Add(message);
-                foreach (var member in group.Members) s.Hub.Push(member, new { type = "group_event", group_id = group.Id });
+                foreach (var member in group.Members.Where(m => m != me.Id)) s.Hub.Push(member, new { type = "group_event", group_id = group.Id });
                 return MessageJson(s, message, me);
             }
         });

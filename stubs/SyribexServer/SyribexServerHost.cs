@@ -1,6 +1,7 @@
 // Stand-in for the Syribex server (outside code that can't be had here): in-memory, for trying and testing the desktop client.
 // Building the app: options, services, error and Bearer handling, and the routes of /work/shared/API.md.
 using System.Text.Json;
+using Microsoft.AspNetCore.Http.Features;
 
 namespace SyribexServer;
 
@@ -29,6 +30,8 @@ public static class SyribexServerHost
         builder.Services.AddSingleton<Realtime>();
         builder.Services.AddSingleton<State>();
         builder.Services.AddHostedService<Ticker>();
+        builder.WebHost.ConfigureKestrel(o => o.Limits.MaxRequestBodySize = null);
+        builder.Services.Configure<FormOptions>(o => o.MultipartBodyLengthLimit = long.MaxValue);
         builder.Services.Configure<HostOptions>(o => o.ShutdownTimeout = TimeSpan.FromSeconds(5));
         builder.Services.ConfigureHttpJsonOptions(o =>
         {

@@ -30,7 +30,7 @@ public sealed class RealtimeTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task CallsInviteAcceptRelaySignalsDeclineAndEndWhenTheLeaseLapses()
+    public async Task CallsInviteAcceptRelaySignalsDeclineAndEndWhenTheLeaseLapsesOrTheCallerCancels()
     {
         var (alice, bob) = await server.PairAsync();
         using var aliceSocket = await alice.ConnectRealtimeAsync("*", default);
@@ -65,6 +65,13 @@ public sealed class RealtimeTests(ServerFixture server)
         Assert.Equal("declined", (await ServerFixture.NextAsync(alice, aliceSocket, "call_state")).GetProperty("state").GetString());
         using (var again = await bob.UpdateCallAsync(secondId, "accept_leased"))
             Assert.Equal("declined", again.RootElement.GetProperty("state").GetString());
+
+        // The caller's page closes before it has seen «accepted»: CallWindow sends cancel, which ends the call.
+        using var third = await alice.CreateCallAsync(bob.ProfileId!, video: false);
+        var thirdId = third.RootElement.GetProperty("call_id").GetString()!;
+        using (await bob.UpdateCallAsync(thirdId, "accept_leased")) { }
+        using (var cancelled = await alice.UpdateCallAsync(thirdId, "cancel"))
+            Assert.Equal("ended", cancelled.RootElement.GetProperty("state").GetString());
     }
 
     [Fact]

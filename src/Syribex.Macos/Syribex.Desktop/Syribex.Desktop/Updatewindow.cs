@@ -138,7 +138,7 @@ public partial class UpdateWindow : Window
             _operation = null;
             Progress.Visibility = Visibility.Collapsed;
             Action.IsEnabled = true;
-            if (_release is not null && !_finished) Action.Content = "Продолжить скачивание";
+            if (_release is not null && !Progress.IsIndeterminate && !_finished) Action.Content = "Продолжить скачивание";
             if (_release is { } interrupted && !Progress.IsIndeterminate && !_finished)
                 DesktopUpdateToast.Interrupted(interrupted.Version);
         }
