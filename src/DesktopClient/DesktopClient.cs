@@ -154,12 +154,7 @@ internal sealed class DesktopClient
         };
         if (replyId is { } reply) form.Add(new StringContent(reply.ToString()), "reply_id");
         if (durationMs is { } duration) form.Add(new StringContent(duration.ToString()), "duration_ms");
-        foreach (var path in paths)
-        {
-            var file = new StreamContent(File.OpenRead(path));
-            file.Headers.ContentType = new(MimeOf(path));
-            form.Add(file, "file", Path.GetFileName(path));
-        }
+        foreach (var path in paths) AddFile(form, path);
         using var json = await ExchangeAsync(HttpMethod.Post, "messages/attachments", content: new UploadContent(form, progress), token: token);
         return ParseRealtimeMessage(json.RootElement);
     }
@@ -319,9 +314,7 @@ internal sealed class DesktopClient
     internal async Task PublishChannelFileAsync(string channel, Guid post, string file, string caption)
     {
         using var form = new MultipartFormDataContent { { new StringContent(caption), "caption" } };
-        var content = new StreamContent(File.OpenRead(file));
-        content.Headers.ContentType = new(MimeOf(file));
-        form.Add(content, "file", Path.GetFileName(file));
+        AddFile(form, file);
         using var _ = await ExchangeAsync(HttpMethod.Put, $"channels/{Uri.EscapeDataString(channel)}/posts/{post}/file", content: form);
     }
 
@@ -374,6 +367,14 @@ internal sealed class DesktopClient
     }
 
     private static string Text(JsonElement item, string name) => item.GetProperty(name).GetString() ?? "";
+
+    // A file part named "file", as both upload routes take it.
+    private static void AddFile(MultipartFormDataContent form, string path)
+    {
+        var file = new StreamContent(File.OpenRead(path));
+        file.Headers.ContentType = new(MimeOf(path));
+        form.Add(file, "file", Path.GetFileName(path));
+    }
 
     private static string MimeOf(string path) => Path.GetExtension(path).ToLowerInvariant() switch
     {
