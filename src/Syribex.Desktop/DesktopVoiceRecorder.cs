@@ -107,7 +107,7 @@ internal sealed class DesktopVoiceRecorder
             {
                 int slot = (int)(((position + i) * 32) / reader.Length);
                 short sample = BitConverter.ToInt16(buffer, i);
-                wave[slot] = Math.Max(wave[slot], Math.Abs(sample) * 100 / 32_768);
+                wave[slot] = Math.Max(wave[slot], Math.Abs((int)sample) * 100 / 32_768);
             }
             position += read;
         }

@@ -136,6 +136,12 @@ public sealed class ChatTests(ServerFixture server)
             Assert.True(voice.HasVoice && voice.ReplyId == file.Id);
             Assert.Equal(2500, voice.Voice!.DurationMs);
             Assert.Equal(32, voice.Voice.Waveform.Length);
+            var clipped = Path.Combine(folder.FullName, "clipped.wav");
+            using (var wav = new NAudio.Wave.WaveFileWriter(clipped, new NAudio.Wave.WaveFormat(44_100, 16, 1)))
+                wav.WriteSamples(Enumerable.Repeat(short.MinValue, 44_100).ToArray(), 0, 44_100);
+            // Only the AAC encoder (Media Foundation) is missing here; the waveform is read before it.
+            Assert.IsNotType<OverflowException>(Record.Exception(() =>
+                DesktopVoiceRecorder.Encode(clipped, Path.Combine(folder.FullName, "clipped.m4a"))));
 
             var cache = new PhotoCache(Path.Combine(folder.FullName, "cache"), bob.DownloadPhotoAsync);
             foreach (var (message, id) in new[] { (file, file.AttachmentId!), (album, album.Album[1].Id), (voice, voice.AttachmentId!) })

@@ -90,6 +90,7 @@ public partial class MainWindow : Window
         ChatListClockPropertyKey.DependencyProperty;
     private CancellationTokenSource? _transfer;
     private bool _drainingOutbox;
+    private bool _drainOutboxAgain;
     private DesktopVoiceRecorder? _recorder;
     private string? _recordingScope;
     private ChatItem? _recordingPeer;
@@ -1047,60 +1048,69 @@ public partial class MainWindow : Window
 
     private async Task DrainOutboxAsync()
     {
-        foreach (var pending in _store.Outbox(PhotoCacheScope!))
+        // One drain at a time: a call that comes during it makes it run once more.
+        if (_drainingOutbox) { _drainOutboxAgain = true; return; }
+        _drainingOutbox = true;
+        _drainOutboxAgain = false;
+        try
         {
-            if (_failedOutgoing.Contains(pending.Id)) continue;
-            try
+            foreach (var pending in _store.Outbox(PhotoCacheScope!))
             {
-                ChatMessage sent;
-                var timing = Stopwatch.StartNew();
-                TraceOutgoing(pending.Id, "start", 0);
-                if (pending.Voice is not null)
-                    sent = await _client.SendVoiceAsync(pending.Peer, pending.AudioPath!,
-                        pending.Voice.DurationMs, pending.Id, null, pending.ReplyId);
-                else if (pending.PhotoPath is not null || pending.PhotoPaths is not null)
+                if (_failedOutgoing.Contains(pending.Id)) continue;
+                try
                 {
-                    ShowOutgoing(pending, "Отправляется");
-                    sent = await _client.SendAttachmentAsync(pending.Peer,
-                        (IReadOnlyList<string>?)pending.PhotoPaths ?? [pending.PhotoPath!],
-                        pending.Text,
-                        pending.Id,
-                        new Progress<int>(value => ShowOutgoing(pending, $"Отправляется · {value}%")),
-                        CancellationToken.None, pending.ReplyId);
+                    ChatMessage sent;
+                    var timing = Stopwatch.StartNew();
+                    TraceOutgoing(pending.Id, "start", 0);
+                    if (pending.Voice is not null)
+                        sent = await _client.SendVoiceAsync(pending.Peer, pending.AudioPath!,
+                            pending.Voice.DurationMs, pending.Id, null, pending.ReplyId);
+                    else if (pending.PhotoPath is not null || pending.PhotoPaths is not null)
+                    {
+                        ShowOutgoing(pending, "Отправляется");
+                        sent = await _client.SendAttachmentAsync(pending.Peer,
+                            (IReadOnlyList<string>?)pending.PhotoPaths ?? [pending.PhotoPath!],
+                            pending.Text,
+                            pending.Id,
+                            new Progress<int>(value => ShowOutgoing(pending, $"Отправляется · {value}%")),
+                            CancellationToken.None, pending.ReplyId);
+                    }
+                    else sent = await _client.SendAsync(pending.Peer, pending.Text, pending.ReplyId,
+                        pending.Id);
+                    // The HTTP response is authoritative delivery.
+                    TraceOutgoing(pending.Id, "http_response", timing.ElapsedMilliseconds);
+                    if (PhotoCacheScope is { } account)
+                    {
+                        _store.Save(account, pending.Peer.Id, [sent]);
+                        _store.RemoveOutgoing(account, pending.Id);
+                    }
+                    var file = pending.PhotoPath ?? pending.AudioPath;
+                    if (file is not null) TryDeleteRecording(file);
+                    else if (pending.PhotoPaths is not null)
+                        foreach (var f in pending.PhotoPaths) TryDeleteRecording(f);
+                    if (_activeChat?.Id == pending.Peer.Id) AddVisibleMessage(sent);
+                    TraceOutgoing(pending.Id, "visible", timing.ElapsedMilliseconds);
                 }
-                else sent = await _client.SendAsync(pending.Peer, pending.Text, pending.ReplyId,
-                    pending.Id);
-                // The HTTP response is authoritative delivery.
-                TraceOutgoing(pending.Id, "http_response", timing.ElapsedMilliseconds);
-                if (PhotoCacheScope is { } account)
+                catch (Exception ex) when (PhotoCacheScope is { } account)
                 {
-                    _store.Save(account, pending.Peer.Id, [sent]);
-                    _store.RemoveOutgoing(account, pending.Id);
+                    var failed = ex is InvalidOperationException or IOException
+                        || (ex is HttpRequestException http && http.StatusCode is { } failedStatus
+                            && (int)failedStatus is >= 400 and < 500);
+                    if (failed) _store.MarkOutgoingFailed(account, pending.Peer.Id, pending.Id);
+                    if (failed) _failedOutgoing.Add(pending.Id);
+                    await LoadConversationsAsync();
+                    if (_activeChat?.Id == pending.Peer.Id)
+                        ShowOutgoing(pending, ex is OperationCanceledException
+                            ? "В очереди" : failed
+                                ? pending.Voice?.DurationMs is < 1_000 ? "Слишком короткое" : "Не отправлено"
+                                : ex is HttpRequestException
+                                    ? "Нет связи. Отправка повторится."
+                                    : "Отправка повторится.");
                 }
-                var file = pending.PhotoPath ?? pending.AudioPath;
-                if (file is not null) TryDeleteRecording(file);
-                else if (pending.PhotoPaths is not null)
-                    foreach (var f in pending.PhotoPaths) TryDeleteRecording(f);
-                if (_activeChat?.Id == pending.Peer.Id) AddVisibleMessage(sent);
-                TraceOutgoing(pending.Id, "visible", timing.ElapsedMilliseconds);
-            }
-            catch (Exception ex) when (PhotoCacheScope is { } account)
-            {
-                var failed = ex is InvalidOperationException or IOException
-                    || (ex is HttpRequestException http && http.StatusCode is { } failedStatus
-                        && (int)failedStatus is >= 400 and < 500);
-                if (failed) _store.MarkOutgoingFailed(account, pending.Peer.Id, pending.Id);
-                if (failed) _failedOutgoing.Add(pending.Id);
-                await LoadConversationsAsync();
-                if (_activeChat?.Id == pending.Peer.Id)
-                    ShowOutgoing(pending, ex is OperationCanceledException
-                        ? "В очереди" : failed
-                            ? pending.Voice?.DurationMs is < 1_000 ? "Слишком короткое" : "Не отправлено"
-                            : ex is HttpRequestException
-                                ? "Нет связи. Отправка повторится."
-                                : "Отправка повторится.");
             }
         }
+        finally { _drainingOutbox = false; }
+        if (_drainOutboxAgain) await DrainOutboxAsync();
     }
 
     private async void RetryOutgoing_Click(object sender, RoutedEventArgs e)
