@@ -249,7 +249,7 @@ internal sealed class ChannelsWindow : Window
                             card.Children.Add(image);
                             image.Loaded += async (_, _) =>
                             {
-                                try { image.Source = await _files.LoadAsync(scope, id, 460, new Progress<int>(), default); }
+                                try { image.Source = await _files.LoadAsync(scope, id, PhotoCache.ThumbnailEdge, new Progress<int>(), default); }
                                 catch { image.Visibility = Visibility.Collapsed; }
                             };
                         }

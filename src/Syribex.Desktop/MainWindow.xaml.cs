@@ -176,7 +176,7 @@ public partial class MainWindow : Window
         {
             var recorder = _recorder;
             if (recorder is null) return;
-            if (recorder.Elapsed.TotalMilliseconds >= 300_000)
+            if (recorder.Elapsed.TotalMilliseconds >= DesktopVoiceRecorder.MaximumMs)
             {
                 VoiceRecordingStatus.Text = "●  05:00   ·   Отпусти для отправки";
                 _voiceTimer.Stop();
@@ -1411,7 +1411,7 @@ public partial class MainWindow : Window
         using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(2));
         try
         {
-            var image = await Photos.LoadAsync(scope, id, 2560, new Progress<int>(), timeout.Token);
+            var image = await Photos.LoadAsync(scope, id, PhotoCache.ViewerEdge, new Progress<int>(), timeout.Token);
             if (PhotoCacheScope != scope) return;
             Clipboard.SetImage(image);
             ShowToast("Изображение скопировано");

@@ -38,7 +38,7 @@ public partial class PhotoWindow : Window
         Status.Text = "Загружаю изображение…";
         try
         {
-            var image = await _cache.LoadAsync(_scope, _message.AttachmentId!, 2560, new Progress<int>(), _lifetime.Token);
+            var image = await _cache.LoadAsync(_scope, _message.AttachmentId!, PhotoCache.ViewerEdge, new Progress<int>(), _lifetime.Token);
             if (_lifetime.IsCancellationRequested) return;
             Picture.Source = image;
             _loadedImage = image;
@@ -99,7 +99,7 @@ public partial class PhotoWindow : Window
         try
         {
             var image = _loadedImage
-                ?? await _cache.LoadAsync(_scope, attachmentId, 2560, new Progress<int>(), _lifetime.Token);
+                ?? await _cache.LoadAsync(_scope, attachmentId, PhotoCache.ViewerEdge, new Progress<int>(), _lifetime.Token);
             if (_lifetime.IsCancellationRequested) return;
             Clipboard.SetImage(image);
             Status.Text = "Фото скопировано";
