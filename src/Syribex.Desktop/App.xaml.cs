@@ -30,7 +30,7 @@ public partial class App : Application
         var coldStart = !_background && ToastNotificationManagerCompat.WasCurrentProcessToastActivated();
         if (coldStart) _coldActivation = new TaskCompletionSource<Guid?>();
         try { ToastNotificationManagerCompat.OnActivated += ToastActivated; }
-        catch (Exception normal) { Trace.TraceWarning("SYRIBEX toast registration: {0}", normal.GetType().Name); }
+        catch (Exception exception) { Trace.TraceWarning("SYRIBEX toast registration: {0}", exception.GetType().Name); }
         if (_background) {
             _instance = DesktopInstance.Acquire(executable, false);
             if (_instance is not null) await BackgroundNotifications.RunAsync(_instance.StopBackground);

@@ -15,7 +15,7 @@ public partial class GroupsWindow : Window
     private readonly List<DesktopClient.GroupInfo> _groups = [];
     private readonly List<GroupMessageViewModel> _messages = [];
     private string _activeGroupId = "";
-    private CancellationTokenSource? _rtCts;
+    private CancellationTokenSource? _realtimeCancellation;
 
     internal GroupsWindow(DesktopClient client)
     {
@@ -26,7 +26,7 @@ public partial class GroupsWindow : Window
 
     protected override void OnClosed(EventArgs e)
     {
-        _rtCts?.Cancel();
+        _realtimeCancellation?.Cancel();
         base.OnClosed(e);
     }
 
@@ -78,10 +78,10 @@ public partial class GroupsWindow : Window
             if (!IsLoaded) return;
             GroupLoadError.Visibility = RetryGroups.Visibility = Visibility.Collapsed;
             GroupActions.IsEnabled = true;
-            if (_rtCts is null)
+            if (_realtimeCancellation is null)
             {
-                _rtCts = new CancellationTokenSource();
-                _ = StartRealtimeLoopAsync(_rtCts.Token);
+                _realtimeCancellation = new CancellationTokenSource();
+                _ = StartRealtimeLoopAsync(_realtimeCancellation.Token);
             }
             _groups.Clear();
             _groups.AddRange(groups);

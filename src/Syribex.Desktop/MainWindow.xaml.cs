@@ -241,8 +241,8 @@ public partial class MainWindow : Window
             if (code.Length == 0) return;
 
             using var verified = await _client.EmailAsync("verify", new { email, code });
-            if (verified.RootElement.TryGetProperty("needs_username", out var nu)
-                && nu.GetBoolean())
+            if (verified.RootElement.TryGetProperty("needs_username", out var needsUsername)
+                && needsUsername.GetBoolean())
             {
                 var username = Interaction.InputBox("Выбери username:", "Новый аккаунт", "");
                 var display  = Interaction.InputBox("Твоё имя:", "Новый аккаунт", username);
@@ -624,8 +624,8 @@ public partial class MainWindow : Window
             if (type == "call_state" && _incomingPrompt is not null && _pendingCallInvite is not null
                 && payload.TryGetProperty("call_id", out var promptCall)
                 && promptCall.GetString() == _pendingCallInvite
-                && payload.TryGetProperty("state", out var prompState))
-                switch (prompState.GetString())
+                && payload.TryGetProperty("state", out var promptState))
+                switch (promptState.GetString())
                 {
                     case "accepted" or "declined" or "cancelled" or "ended" or "missed":
                         _incomingPrompt.EndRemote(); break;
@@ -1011,7 +1011,7 @@ public partial class MainWindow : Window
         }
         finally
         {
-            foreach (var path in paths) TryDeleteRecording(path);
+            foreach (var path in paths) TryDeleteFile(path);
             _savingClipboardPhoto = false;
         }
     }
@@ -1085,9 +1085,9 @@ public partial class MainWindow : Window
                         _store.RemoveOutgoing(account, pending.Id);
                     }
                     var file = pending.PhotoPath ?? pending.AudioPath;
-                    if (file is not null) TryDeleteRecording(file);
+                    if (file is not null) TryDeleteFile(file);
                     else if (pending.PhotoPaths is not null)
-                        foreach (var f in pending.PhotoPaths) TryDeleteRecording(f);
+                        foreach (var f in pending.PhotoPaths) TryDeleteFile(f);
                     if (_activeChat?.Id == pending.Peer.Id) AddVisibleMessage(sent);
                     TraceOutgoing(pending.Id, "visible", timing.ElapsedMilliseconds);
                 }
@@ -1220,12 +1220,12 @@ public partial class MainWindow : Window
         }
         finally
         {
-            if (path is not null) TryDeleteRecording(path);
+            if (path is not null) TryDeleteFile(path);
             _finishingVoice = false;
         }
     }
 
-    private static void TryDeleteRecording(string path)
+    private static void TryDeleteFile(string path)
     {
         try { File.Delete(path); }
         catch (IOException) { } catch (UnauthorizedAccessException) { }
