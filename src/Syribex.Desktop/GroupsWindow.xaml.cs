@@ -38,9 +38,8 @@ public partial class GroupsWindow : Window
             try
             {
                 using var socket = await _client.ConnectRealtimeAsync("*", ct);
-                const string subscribeFrame = """{"type":"subscribe","peer_id":"*"}""";
-                byte[] subscribeBytes = Encoding.UTF8.GetBytes(subscribeFrame);
-                await socket.SendAsync(subscribeBytes, WebSocketMessageType.Text, true, ct);
+                await socket.SendAsync(Encoding.UTF8.GetBytes("""{"type":"subscribe","peer_id":"*"}"""),
+                    WebSocketMessageType.Text, true, ct);
                 retry = TimeSpan.FromSeconds(1);
                 while (!ct.IsCancellationRequested && socket.State == WebSocketState.Open)
                 {

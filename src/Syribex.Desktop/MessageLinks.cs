@@ -11,7 +11,7 @@ namespace Syribex.Desktop;
 
 // A selectable, WPF-canonical text surface for the single body of a timeline message.
 // Links are real, keyboard-focusable Hyperlink inlines; no arbitrary markup, embedded
-// H5 or auto-navigation is accepted.
+// HTML or auto-navigation is accepted.
 public sealed class MessageLinks : TextBlock
 {
     public static readonly DependencyProperty BodyProperty = DependencyProperty.Register(
