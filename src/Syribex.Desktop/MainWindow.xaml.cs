@@ -1069,7 +1069,7 @@ public partial class MainWindow : Window
                     {
                         ShowOutgoing(pending, "Отправляется");
                         sent = await _client.SendAttachmentAsync(pending.Peer,
-                            (IReadOnlyList<string>?)pending.PhotoPaths ?? [pending.PhotoPath!],
+                            pending.PhotoPaths ?? [pending.PhotoPath!],
                             pending.Text,
                             pending.Id,
                             new Progress<int>(value => ShowOutgoing(pending, $"Отправляется · {value}%")),
