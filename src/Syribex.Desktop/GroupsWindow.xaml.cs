@@ -156,8 +156,10 @@ public partial class GroupsWindow : Window
     {
         try
         {
+            string groupId = _activeGroupId;
             IReadOnlyList<DesktopClient.GroupMessageInfo> msgs =
-                await _client.GroupMessagesAsync(_activeGroupId, 0, 100);
+                await _client.GroupMessagesAsync(groupId, 0, 100);
+            if (groupId != _activeGroupId) return;
             _messages.Clear();
             _messages.AddRange(msgs.Select(m => new GroupMessageViewModel(m)));
             MessagesList.ItemsSource = _messages;
@@ -183,12 +185,14 @@ public partial class GroupsWindow : Window
         ChatInput.IsEnabled = false;
         try
         {
-            var msg = await _client.SendGroupMessageAsync(_activeGroupId, text, Guid.NewGuid().ToString());
-            _messages.Add(new GroupMessageViewModel(msg));
+            string groupId = _activeGroupId;
+            var msg = await _client.SendGroupMessageAsync(groupId, text, Guid.NewGuid().ToString());
+            if (groupId == _activeGroupId) _messages.Add(new GroupMessageViewModel(msg));
             MessagesList.ItemsSource = _messages;
             MessagesList.Items.Refresh();
             ChatInput.Clear();
-            MessagesList.ScrollIntoView(_messages[_messages.Count - 1]);
+            if (_messages.Count > 0)
+                MessagesList.ScrollIntoView(_messages[_messages.Count - 1]);
         }
         catch (Exception ex) { ShowToast(ex.Message); }
         finally { ChatInput.IsEnabled = true; }
